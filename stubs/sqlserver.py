@@ -37,7 +37,7 @@ def parse(kind, data):
         else:
             size = struct.unpack('<H', data[i + 8:i + 10])[0]
             value = None if size == 0xFFFF else data[i + 10:i + 10 + size].decode('utf-16le')
-            i += 10 + size % 0xFFFF
+            i += 10 + (0 if value is None else size)
         params.append((name[1:], value))
     return params[0][1], dict(params[2:])
 
