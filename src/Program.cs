@@ -12,9 +12,9 @@ namespace resetRecord
             int rowCount, cid, oid;
             // The highest branch_id is used as the loop bound, so branches are assumed to be
             // numbered 1..max; ids missing from that range make the per-branch ExecuteScalar
-            // return null and the ToString call throw.
+            // return null; such a branch, like a NULL value, is skipped.
             string sqlCmd2 = "select max(branch_id) from tbl_branch";
-            string constr = "Data Source=.\\sqlexpress;Initial Catalog=call center;User ID=sa;Password=<password>";
+            string constr = "Data Source=.\\sqlexpress;Initial Catalog=call center;User ID=sa;Password=" + Environment.GetEnvironmentVariable("RESETRECORD_PASSWORD");
 
             SqlConnection con = new SqlConnection(constr);
             try {
@@ -23,8 +23,8 @@ namespace resetRecord
                 {
                     string result = command.ExecuteScalar().ToString();
                     // A table with no rows makes MAX return DBNull, which converts to an empty
-                    // string and makes int.Parse throw.
-                    rowCount = int.Parse(result);
+                    // string that int.TryParse reads as no branches.
+                    int.TryParse(result, out rowCount);
                 }
 
                 // Each branch is read and rewritten separately with no transaction, so a failure
@@ -35,7 +35,8 @@ namespace resetRecord
                     using (SqlCommand command = new SqlCommand(sqlCmd, con))
                     {
                         command.Parameters.AddWithValue("@branchId", i);
-                        string result = command.ExecuteScalar().ToString();
+                        string result = command.ExecuteScalar()?.ToString();
+                        if (string.IsNullOrEmpty(result)) continue;
                         oid = int.Parse(result);
                         // Integer division truncates toward zero, so 12345 becomes 12000 and 999
                         // becomes 0; a negative value such as -1500 becomes -1000.
@@ -47,6 +48,7 @@ namespace resetRecord
                         updateCmd1.Parameters.AddWithValue("@lastOid", oid);
                         updateCmd1.Parameters.AddWithValue("@branchId", i);
                         updateCmd1.ExecuteNonQuery();
+                        updateCmd1.Dispose();
                     }
                 }
 
@@ -56,7 +58,8 @@ namespace resetRecord
                     using (SqlCommand command = new SqlCommand(sqlCmd, con))
                     {
                         command.Parameters.AddWithValue("@branchId", i);
-                        string result = command.ExecuteScalar().ToString();
+                        string result = command.ExecuteScalar()?.ToString();
+                        if (string.IsNullOrEmpty(result)) continue;
                         cid = int.Parse(result);
                         cid = (cid / 1000) * 1000;
                         string updateCmd = "update tbl_branch set last_cid = @lastCid,updated2=CURRENT_TIMESTAMP where branch_id=@branchId";
@@ -64,6 +67,7 @@ namespace resetRecord
                         updateCmd1.Parameters.AddWithValue("@lastCid", cid);
                         updateCmd1.Parameters.AddWithValue("@branchId", i);
                         updateCmd1.ExecuteNonQuery();
+                        updateCmd1.Dispose();
                     }
                 }
                 con.Close();

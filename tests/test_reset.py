@@ -30,7 +30,12 @@ def test_rounds_every_branch_down_to_the_thousand(tmp_path):
     assert rows == [(1, 12000, 2000, 1, 1), (2, 0, -1000, 1, 1), (3, 5000, 1000, 1, 1)]
 
 
-def test_missing_branch_stops_the_run_part_way(tmp_path):
-    program, rows = reset(tmp_path, [(1, 12345, 2999), (3, 5000, 1001)])
-    assert program.returncode != 0
-    assert rows == [(1, 12000, 2999, 1, 0), (3, 5000, 1001, 0, 0)]
+def test_missing_branch_and_null_value_are_skipped(tmp_path):
+    program, rows = reset(tmp_path, [(1, 12345, None), (3, 5000, 1001)])
+    assert program.returncode == 0, program.stderr
+    assert rows == [(1, 12000, None, 1, 0), (3, 5000, 1000, 1, 1)]
+
+
+def test_empty_table_resets_nothing(tmp_path):
+    program, rows = reset(tmp_path, [])
+    assert program.returncode == 0, program.stderr
