@@ -9,7 +9,7 @@ namespace resetRecord
         {
             
             Console.WriteLine("Resetting the Wallboard records...");
-            int rowCount, cid, oid;
+            int maxBranchId, cid, oid;
             // The highest branch_id is used as the loop bound, so branches are assumed to be
             // numbered 1..max; ids missing from that range make the per-branch ExecuteScalar
             // return null; such a branch, like a NULL value, is skipped.
@@ -24,12 +24,12 @@ namespace resetRecord
                     string result = command.ExecuteScalar().ToString();
                     // A table with no rows makes MAX return DBNull, which converts to an empty
                     // string that int.TryParse reads as no branches.
-                    int.TryParse(result, out rowCount);
+                    int.TryParse(result, out maxBranchId);
                 }
 
                 // Each branch is read and rewritten separately with no transaction, so a failure
                 // part-way leaves earlier branches already rounded.
-                for (int i = 1; i <= rowCount; i++)
+                for (int i = 1; i <= maxBranchId; i++)
                 {
                     string sqlCmd = "select last_oid from tbl_branch where branch_id = @branchId";
                     using (SqlCommand command = new SqlCommand(sqlCmd, con))
@@ -52,7 +52,7 @@ namespace resetRecord
                     }
                 }
 
-                for (int i = 1; i <= rowCount; i++)
+                for (int i = 1; i <= maxBranchId; i++)
                 {
                     string sqlCmd = "select last_cid from tbl_branch where branch_id = @branchId";
                     using (SqlCommand command = new SqlCommand(sqlCmd, con))
